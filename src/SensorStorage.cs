@@ -126,7 +126,7 @@ namespace WiFi_TH
             // The ring of blocks is walked once, starting just after the first unused block and
             // stopping when it is reached again. rebuildSession moves cv past the blocks that the
             // session uses.
-            int cv = index + 1;
+            int cv = (index + 1) % headerList.Count;
 
             // Loop through all headers, starting after unused header
             while (cv != index)
