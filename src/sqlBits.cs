@@ -534,7 +534,7 @@ namespace WiFi_TH
         /// Nothing is deleted. Every archive in the Documents folder whose path contains
         /// "sensor&lt;mac&gt;" is renamed so that part reads "oldsensor&lt;mac&gt;". Files already
         /// renamed are excluded by the second test, because "oldsensor&lt;mac&gt;" also contains
-        /// "sensor&lt;mac&gt;". The new name is the whole path in lower case.
+        /// "sensor&lt;mac&gt;". The new file name is in lower case.
         /// </summary>
         public static bool deleteAllData(int sensorid)
         {
@@ -561,7 +561,7 @@ namespace WiFi_TH
                     {
                         try
                         {
-                            File.Move(sqlFile, sqlFile.ToLower().Replace("sensor" + imac.ToLower(), "oldsensor" + imac.ToLower()));
+                            File.Move(sqlFile, Path.Combine(Path.GetDirectoryName(sqlFile), Path.GetFileName(sqlFile).ToLower().Replace("sensor" + imac.ToLower(), "oldsensor" + imac.ToLower())));
                         } catch
                         {
                             // A failed rename stops the loop with false; files renamed before it
