@@ -1727,7 +1727,7 @@ namespace WiFi_TH
                         {
                             if (!f.ToLower().Contains("oldsensor" + mac.Replace(".", "_").ToLower()))
                             {
-                                File.Move(f, f.Replace("Sensor", "oldSensor"));
+                                File.Move(f, Path.Combine(Path.GetDirectoryName(f), Path.GetFileName(f).Replace("Sensor", "oldSensor")));
                             }
                         }
                         
@@ -1746,7 +1746,7 @@ namespace WiFi_TH
                         {
                             if (f.ToLower().Contains(Config.sensorname.ToLower() + sensorid.ToString()))
                             {
-                                if (!f.ToLower().Contains("old " + Config.sensorname.ToLower() + sensorid.ToString()))
+                                if (!f.ToLower().Contains("old" + Config.sensorname.ToLower() + sensorid.ToString()))
                                 {
                                     File.Move(f, f.Replace(Config.sensorname, "old" + Config.sensorname));
                                 }
@@ -1762,7 +1762,7 @@ namespace WiFi_TH
                             {
                                 if (f.ToLower().Contains(Config.sensorname.ToLower() + sensorid.ToString()))
                                 {
-                                    if (!f.ToLower().Contains("old " + Config.sensorname.ToLower() + sensorid.ToString()))
+                                    if (!f.ToLower().Contains("old" + Config.sensorname.ToLower() + sensorid.ToString()))
                                     {
                                         File.Move(f, f.Replace(Config.sensorname, "old" + Config.sensorname));
                                     }
@@ -1825,7 +1825,7 @@ namespace WiFi_TH
             {
                 if ((!useSQL && (f.ToLower().Contains("sensor" + sensorid.ToString()) || f.ToLower().Contains("oldsensor" + sensorid.ToString()))) || ((useSQL) && (f.ToLower().Contains("sensor" + mac.ToLower()) || (f.ToLower().Contains("oldsensor" + mac.ToLower())))))
                 {
-                    string newname = f.Substring(f.LastIndexOf("\\") + 1);
+                    string newname = Path.GetFileName(f);
                     // If no name comes back from the database, the files keep their original
                     // names.
                     if (sensorname != "")

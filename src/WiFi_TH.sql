@@ -1,0 +1,2 @@
+CREATE TABLE sensors (sensorid integer PRIMARY KEY, sensorname varchar(100), tempunit int, tempmaxalarm int, tempminalarm int, humidmaxalarm int, humidminalarm int, tempmax float, tempmin float, humidmax float, humidmin float, sensortype varchar(50), maxreaddate datetime, sampleperiod int, audit int, tempmin_label float NULL, tempmax_label float NULL, humidmin_label float NULL, humidmax_label float NULL, ch1name varchar(50) NULL, ch2name varchar(50) NULL, macaddress varchar(20));
+CREATE TABLE oldsensors (sensorid int, sensorname varchar(100), tempunit int);
