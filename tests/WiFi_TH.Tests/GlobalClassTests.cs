@@ -20,12 +20,6 @@ namespace WiFi_TH.Tests
             File.WriteAllText(DataFile, Blank + "2026-03-05 09:07:03,20.5,50,0,0," + event1 + "\n2026-03-05 09:08:03,21,60,1,0,\n2026-03-05 09:09:03,4.5,-18,2,0,\n");
         }
 
-        static string[] UserFiles()
-        {
-            string[] names = Array.ConvertAll(Directory.GetFiles(UserPath), f => Path.GetFileName(f));
-            return names.OrderBy();
-        }
-
         [Fact]
         public void CreateCSVExportsTheDataFileNamedByItsDates()
         {

@@ -63,6 +63,16 @@ namespace WiFi_TH.Tests
             }
         }
 
+        /// <summary>
+        /// The names of the files in the user folder, in ordinal order.
+        /// </summary>
+        protected static string[] UserFiles()
+        {
+            string[] names = Array.ConvertAll(Directory.GetFiles(UserPath), f => Path.GetFileName(f));
+            Array.Sort(names, StringComparer.Ordinal);
+            return names;
+        }
+
         protected static string[] Lines(string file)
         {
             return File.ReadAllLines(file);

@@ -137,7 +137,7 @@ namespace WiFi_TH.Tests
             Assert.True(sqlBits.deleteAllData(1));
 
             Assert.Equal(new[] { "oldsensor98-8b-ad-01-02-03_1_1_2025_10_0_0_1_1_2025_10_2_0.sdf", "oldsensor98-8b-ad-01-02-03_1_1_2026_10_0_0_1_1_2026_10_2_0.sdf" },
-                Array.ConvertAll(Directory.GetFiles(UserPath), f => Path.GetFileName(f)).OrderBy());
+                UserFiles());
         }
 
         [Fact]
@@ -200,15 +200,6 @@ namespace WiFi_TH.Tests
 
             Assert.Equal(0L, Sql(LiveFile, "SELECT count(sampleperiod) + count(newalarms) + count(channel1label) + count(channel2label) FROM sensors"));
             Assert.Equal(0L, Sql(LiveFile, "SELECT count(audit) FROM readings"));
-        }
-    }
-
-    static class Sorting
-    {
-        public static string[] OrderBy(this string[] names)
-        {
-            Array.Sort(names, StringComparer.Ordinal);
-            return names;
         }
     }
 }
