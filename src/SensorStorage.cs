@@ -410,6 +410,10 @@ namespace WiFi_TH
                     endFound = true;
                     System.DateTime endStamp = unixStart.AddSeconds(lastStampedTime);
                     session.SessionFinish = endStamp;
+                    if (localTime == true)
+                    {
+                        session.SessionFinish = endStamp.ToLocalTime();
+                    }
                     break;
                 }
 

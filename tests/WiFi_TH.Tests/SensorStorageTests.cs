@@ -74,9 +74,9 @@ namespace WiFi_TH.Tests
             Assert.Equal(1200u, sessions[0].NoOfReadings);
             Assert.Equal(Local(T0), sessions[0].SessionStart.ToString("yyyy-MM-dd HH:mm:ss"));
             Assert.Equal(Local(T0 + 60 * 1199), sessions[0].SessionFinish.ToString("yyyy-MM-dd HH:mm:ss"));
-            // The second session ends in the block it starts in.
+            // The second session ends in the block it starts in; its finish is local time too.
             Assert.Equal(20u, sessions[1].NoOfReadings);
-            Assert.Equal(new DateTime(2026, 1, 2, 11, 35, 0), sessions[1].SessionFinish);
+            Assert.Equal(Local(T0 + 86400 + 300 * 19), sessions[1].SessionFinish.ToString("yyyy-MM-dd HH:mm:ss"));
 
             storage.readSessionData(sessions[0], m_folder, true, false);
             string file = Path.Combine(m_folder, ProgramFixture.Mac + " " + sessions[0].SessionStart.ToString("yyyy-MM-dd HH-mm-ss") + " 1200 readings.txt");
