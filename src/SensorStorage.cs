@@ -124,13 +124,15 @@ namespace WiFi_TH
                 }
             );
             // The ring of blocks is walked once, starting just after the first unused block and
-            // stopping when it is reached again. rebuildSession moves cv past the blocks that the
-            // session uses.
+            // stopping when it is reached again. A full flash has no unused block: the walk then
+            // starts at block 0 and stops when cv wraps back. rebuildSession moves cv past the
+            // blocks that the session uses.
             int cv = (index + 1) % headerList.Count;
 
             // Loop through all headers, starting after unused header
             while (cv != index)
             {
+                int last = cv;
                 // If current header is start or continued session, then rebuild session
                 if (headerList[cv].Marker == StorageMarkers.STORAGE_MARKER_NEW || headerList[cv].Marker == StorageMarkers.STORAGE_MARKER_CONT)
                 {
@@ -144,6 +146,8 @@ namespace WiFi_TH
                 // Increment cv
                 if (++cv >= (int)headerList.Count)
                     cv = 0;
+                if ((index < 0) && (cv <= last))
+                    break;
             }
 
             return sessions;
@@ -258,12 +262,13 @@ namespace WiFi_TH
                 // Read readings - read 4 at a time unless at start of 32 byte block
                 UInt32 noToRead;
                 // Right after a header skip the address sits at offset 16 of a 32-byte read block.
-                // (16 % 32) / 8 = 2 readings brings it back to the next 32-byte boundary.
+                // (32 - 16) / 8 = 2 readings brings it to the next 32-byte boundary, so a read
+                // never runs into the next block's header.
                 if (((readLogAddr % FLASH_READ_BLOCK_SIZE) == 0) && (noOfReadings >= 4))
                     noToRead = 4;
                 else
                 {
-                    noToRead = ((readLogAddr % FLASH_READ_BLOCK_SIZE) / FLASH_READING_SIZE);
+                    noToRead = ((FLASH_READ_BLOCK_SIZE - (readLogAddr % FLASH_READ_BLOCK_SIZE)) / FLASH_READING_SIZE);
                     // This count is never zero and never more than the readings left, so the loop
                     // always advances and stops exactly at zero.
                     if ((noToRead > noOfReadings) || (noToRead == 0))

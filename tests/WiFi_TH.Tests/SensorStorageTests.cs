@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading.Tasks;
 using SensorDevice;
 using WiFi_TH;
 using Xunit;
@@ -91,18 +92,20 @@ namespace WiFi_TH.Tests
         [Fact]
         public void SkipsReadingsAlreadySentAndCountsThem()
         {
-            Device.Log(m_image, Rows(525, T0, 60, 515, i => i + ",0"), 60, 0);
+            // The first unsent reading is the last slot of the second block.
+            Device.Log(m_image, Rows(1022, T0, 60, 1019, i => i + ",0"), 60, 0);
             SensorStorage storage = Connect("1");
 
             SensorStorageSession session = storage.findSessions(false)[0];
 
-            Assert.Equal(515u, session.TxSampleNo);
-            Assert.Equal(10u, session.NoOfReadings);
-            Assert.Equal(new DateTime(2026, 1, 1, 10, 0, 0).AddSeconds(60 * 515), session.SessionStart);
+            Assert.Equal(1019u, session.TxSampleNo);
+            Assert.Equal(3u, session.NoOfReadings);
+            Assert.Equal(new DateTime(2026, 1, 1, 10, 0, 0).AddSeconds(60 * 1019), session.SessionStart);
             string[] lines = Download(storage, session, false, false);
-            Assert.Equal(11, lines.Length);
-            Assert.EndsWith(",5.15,0", lines[1]);
-            Assert.EndsWith(",5.24,0", lines[10]);
+            Assert.Equal(4, lines.Length);
+            Assert.EndsWith(",10.19,0", lines[1]);
+            Assert.EndsWith(",10.2,0", lines[2]);
+            Assert.EndsWith(",10.21,0", lines[3]);
         }
 
         [Fact]
@@ -147,7 +150,7 @@ namespace WiFi_TH.Tests
         }
 
         [Fact]
-        public void FindsSessionsWhenTheOnlyUnusedBlockIsTheLast()
+        public void FindsSessionsWhenTheOnlyUnusedBlockIsTheLastAndWhenNoneIs()
         {
             Device.Log(m_image, Rows(510 * 510 + 5, T0, 1, 0, i => "1,1"), 1, 0);
             SensorStorage storage = Connect("1");
@@ -156,6 +159,12 @@ namespace WiFi_TH.Tests
 
             Assert.Single(sessions);
             Assert.Equal((uint)(510 * 510 + 5), sessions[0].NoOfReadings);
+
+            // A second session takes the last block, so the flash is full.
+            Device.Log(m_image, Rows(3, T0 + 86400 * 7, 60, 0, i => "1,1"), 60, 0);
+            Task<List<SensorStorageSession>> full = Task.Run(() => storage.findSessions(false));
+            Assert.True(full.Wait(30000));
+            Assert.Equal(new uint[] { 510 * 510 + 5, 3 }, full.Result.ConvertAll(s => s.NoOfReadings));
         }
     }
 }
