@@ -39,7 +39,8 @@ namespace System.Data.SqlServerCe
 
         public int ExecuteNonQuery()
         {
-            return m_comm.ExecuteNonQuery();
+            using (SqliteCommand comm = (SqliteCommand)m_comm.Clone())
+                return comm.ExecuteNonQuery();
         }
 
         public SqlCeDataReader ExecuteReader()

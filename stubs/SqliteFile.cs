@@ -58,9 +58,14 @@ namespace WiFi_TH.Stubs
             get { return m_comm.Parameters; }
         }
 
+        /// <summary>
+        /// Each run is on a copy that is disposed at once, so no statement stays prepared: SQLite
+        /// keeps a file open while one does, and the real engines close it on Close.
+        /// </summary>
         public object ExecuteScalar()
         {
-            return m_comm.ExecuteScalar();
+            using (SqliteCommand comm = (SqliteCommand)m_comm.Clone())
+                return comm.ExecuteScalar();
         }
 
         public void Dispose()
