@@ -94,6 +94,8 @@ namespace WiFi_TH
                 }
                 sqlComm.Dispose();
                 sqlComm.Dispose();
+                sqlconn.Close();
+                sqlconn.Dispose();
             }
             return true;
         }
@@ -173,6 +175,8 @@ namespace WiFi_TH
                 //already done
             }
             sqlComm.Dispose();
+            sqlconn.Close();
+            sqlconn.Dispose();
             return true;
         }
         /// <summary>
@@ -299,12 +303,13 @@ namespace WiFi_TH
                 }
             } catch (Exception )
             {
-                
+                // The readings could not be dated for the archive name, so the live file stays.
+                return false;
             }
 
-            // Reached after archiving, for an empty database, and after any exception caught
-            // above. Only a failed move returns before it. createSQLData deletes and recreates the
-            // live file.
+            // Reached after archiving and for an empty database. A failed move, or readings that
+            // cannot be dated, return before it. createSQLData deletes and recreates the live
+            // file.
             return createSQLData(sensorid, imac);
         }
         /// <summary>
@@ -657,6 +662,7 @@ namespace WiFi_TH
                             sqlda.Dispose();
                         } catch
                         {
+                            sqlconn.Dispose();
                             return "";
                         }
                     }
@@ -946,7 +952,7 @@ namespace WiFi_TH
                     {
                         rowstring += string.Format("{0:0.00}", thisrow["reading2"].ToString().Replace(",", ".")) + ",";
                     }
-                    else if (dr["sensortype"].ToString().ToLower() == "el-wifi-dtc")
+                    else if (dr["sensortype"].ToString().ToLower() == "el-wifi-dtc" || dr["sensortype"].ToString().ToLower() == "el-wifi-dtp")
                     {
                         if (dr["tempunit"].ToString() == "1")
                         {
@@ -977,7 +983,8 @@ namespace WiFi_TH
                 {
                     rowstring += humidmin + ",";
                 }
-                if (dr["sensortype"].ToString().ToLower() == "el-wifi-th" || dr["sensortype"].ToString().ToLower() == "el-wifi-th+" || dr["sensortype"].ToString().ToLower() == "el-wifi-thp" || dr["sensortype"].ToString().ToLower() == "el-wifi-thp+")
+                // A row missing either reading has no dew point.
+                if ((dr["sensortype"].ToString().ToLower() == "el-wifi-th" || dr["sensortype"].ToString().ToLower() == "el-wifi-th+" || dr["sensortype"].ToString().ToLower() == "el-wifi-thp" || dr["sensortype"].ToString().ToLower() == "el-wifi-thp+") && thisrow["reading1"] != DBNull.Value && thisrow["reading2"] != DBNull.Value)
                 {
                     double tmpdp = 0.66077 + ((7.5 * Convert.ToDouble(thisrow["reading1"], CultureInfo.InvariantCulture)) / (237.3 + Convert.ToDouble(thisrow["reading1"], CultureInfo.InvariantCulture)) + (Math.Log10(Convert.ToDouble(thisrow["reading2"], CultureInfo.InvariantCulture)) - 2));
                     double dp = ((0.66077 - tmpdp) * 237.3) / (tmpdp - 8.16077);
@@ -1146,7 +1153,10 @@ namespace WiFi_TH
                 {
                     newdr[5] = Convert.ToDateTime(dr[5]);
                 }
-                newdr[2] = Convert.ToSingle(sqlreader.GetFloat(1));
+                if (sqlreader[1] != DBNull.Value)
+                {
+                    newdr[2] = Convert.ToSingle(sqlreader.GetFloat(1));
+                }
                 if (sqlreader[2] != DBNull.Value)
                 {
                     // Convert.ToInt32 rounds to the nearest value with ties to even: 45.5 becomes

@@ -73,6 +73,14 @@ namespace WiFi_TH.Tests
             return names;
         }
 
+        /// <summary>
+        /// Whether this process still holds the file open, from the links in /proc/self/fd.
+        /// </summary>
+        protected static bool IsOpen(string file)
+        {
+            return Array.Exists(Directory.GetFileSystemEntries("/proc/self/fd"), fd => Mono.Unix.UnixPath.TryReadLink(fd) == file);
+        }
+
         protected static string[] Lines(string file)
         {
             return File.ReadAllLines(file);

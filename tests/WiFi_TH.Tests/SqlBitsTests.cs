@@ -92,6 +92,12 @@ namespace WiFi_TH.Tests
             DataRow newdr = table.NewRow();
             sqlBits.getSensorInfo("Data Source=" + LiveFile, ref newdr, dr);
             Assert.Equal(new object[] { DBNull.Value, DBNull.Value, 21.25f, 44, Start.AddMinutes(1), Start, 8 }, newdr.ItemArray);
+
+            // A newest reading with no reading1 leaves that column as it was.
+            AddReading(LiveFile, Start.AddMinutes(2), null, 43);
+            newdr = table.NewRow();
+            sqlBits.getSensorInfo("Data Source=" + LiveFile, ref newdr, dr);
+            Assert.Equal(new object[] { DBNull.Value, DBNull.Value, DBNull.Value, 43, Start.AddMinutes(2), Start, 0 }, newdr.ItemArray);
         }
 
         [Fact]
@@ -128,6 +134,20 @@ namespace WiFi_TH.Tests
         }
 
         [Fact]
+        public void ReplaceSQLdataKeepsTheReadingsWhenTheyCannotBeDated()
+        {
+            // With no sensors row there is no sample period to date the last reading by.
+            File.Copy(Path.Combine(Application.StartupPath, "blsensor.sdf"), LiveFile);
+            AddReading(LiveFile, Start, 20, 50);
+            sqlBits.addConnection(1, MacCode);
+
+            Assert.False(sqlBits.replaceSQLdata(1));
+
+            Assert.Equal(1, sqlBits.countReadings(LiveFile));
+            Assert.Empty(UserFiles());
+        }
+
+        [Fact]
         public void DeleteAllDataRenamesTheSensorsArchives()
         {
             sqlBits.createSQLData(1, true);
@@ -146,15 +166,18 @@ namespace WiFi_TH.Tests
             sqlBits.createSQLData(1, true);
             AddReading(LiveFile, Start, 20.5, 50, 3);
             AddReading(LiveFile, Start.AddMinutes(7), 21, 60);
+            AddReading(LiveFile, Start.AddMinutes(14), 21, null);
             string archive = Archive("Sensor" + MacCode + "_1_1_2026_10_0_0_1_1_2026_10_1_0.sdf");
 
             Assert.Equal(archive.Replace(".sdf", ".txt"), sqlBits.createCSV(archive));
 
-            // The second row's time is the first plus the sample period.
+            // The second row's time is the first plus the sample period. A row with no humidity
+            // has no dew point.
             Assert.Equal(new[] {
                 "Lab,Time,Temperature(°C),High Alarm,Low Alarm,Humidity(%rh),High Alarm rh,Low Alarm rh,Dew Point(°C),Event",
                 "1,01/01/2026 10:00:00,20.5,30,10,50,80,20,9.73,3",
-                "2,01/01/2026 10:01:00,21,30,10,60,80,20,12.94,0" }, Lines(archive.Replace(".sdf", ".txt")));
+                "2,01/01/2026 10:01:00,21,30,10,60,80,20,12.94,0",
+                "3,01/01/2026 10:14:00,21,30,10,0" }, Lines(archive.Replace(".sdf", ".txt")));
         }
 
         [Fact]
@@ -185,6 +208,11 @@ namespace WiFi_TH.Tests
             Assert.Equal(new[] {
                 "Lab,Time,Fridge (°F),High Alarm,Low Alarm,Freezer (°F),High Alarm,Low Alarm,Event",
                 "1,01/01/2026 10:00:00,68.9,90,10,-0.4,80,20,0" }, Lines(archive.Replace(".sdf", ".txt")));
+
+            // An EL-WIFI-DTP writes its second temperature the same way.
+            Sql(archive, "UPDATE sensors SET sensortype = 'EL-WIFI-DTP'");
+            sqlBits.createCSV(archive);
+            Assert.Equal("1,01/01/2026 10:00:00,68.9,90,10,-0.4,80,20,0", Lines(archive.Replace(".sdf", ".txt"))[1]);
         }
 
         [Fact]
@@ -200,6 +228,8 @@ namespace WiFi_TH.Tests
 
             Assert.Equal(0L, Sql(LiveFile, "SELECT count(sampleperiod) + count(newalarms) + count(channel1label) + count(channel2label) FROM sensors"));
             Assert.Equal(0L, Sql(LiveFile, "SELECT count(audit) FROM readings"));
+            Assert.False(IsOpen(LiveFile));
+            Assert.False(IsOpen(Path.Combine(Application.StartupPath, "blsensor.sdf")));
         }
     }
 }
