@@ -932,12 +932,13 @@ namespace WiFi_TH
             // replaces '\r' with a space before splitting on commas.
             string[] readings = p.Split('\n');
 
-            if (check0)
+            if (check0 && readings.Length > 1)
             {
-                // With check0, the export is skipped when field 3 of the final split element is
-                // "0". rebuildFile compares this same field with samplestartno. Clearing still
-                // happens if it was requested.
-                string[] firstrow2 = readings[readings.Length-1].Replace('\r',' ').Split(',');
+                // With check0, the export is skipped when field 3 of the last reading is "0". As
+                // for the end date below, the body ends in a newline, so the last reading is the
+                // element before the empty one after the split. rebuildFile compares this same
+                // field with samplestartno. Clearing still happens if it was requested.
+                string[] firstrow2 = readings[readings.Length-2].Replace('\r',' ').Split(',');
                 if (firstrow2[3] == "0")
                 {
                     goto backfromcheckzero;
@@ -979,9 +980,9 @@ namespace WiFi_TH
                     foreach (string filefound in filelist)
                     {
                         // Matches on a substring of the lower-cased path and deletes each earlier
-                        // "_current" export of this sensor. A file that cannot be deleted is left
-                        // in place.
-                        if (filefound.ToLower().Contains("sensor" + sensorid.ToString()))
+                        // "_current" export of this sensor; the "_" after the id keeps sensor 10's
+                        // out of sensor 1's. A file that cannot be deleted is left in place.
+                        if (filefound.ToLower().Contains("sensor" + sensorid.ToString() + "_"))
                         {
                             if (filefound.ToLower().Contains("current"))
                             {
@@ -1571,15 +1572,17 @@ namespace WiFi_TH
                     return false;
                 }
                 int i = 0;
+                int deletes = 0;
                 while (true)
                 {
                     i++;
                     try
                     {
                         // The file is renamed to delsensorN.wdf before deletion. Once the rename
-                        // succeeds, the live name is free for createData. The rename is tried up
-                        // to three times, 500 ms apart.
-                        System.IO.File.Move(System.Windows.Forms.Application.StartupPath + "\\sensor" + sensorid.ToString() + ".wdf", System.Windows.Forms.Application.StartupPath + "\\delsensor" + sensorid.ToString() + ".wdf");
+                        // succeeds, the live name is free for createData, and only the delete is
+                        // tried again. Each is tried up to three times, 500 ms apart.
+                        if (deletes == 0)
+                            System.IO.File.Move(System.Windows.Forms.Application.StartupPath + "\\sensor" + sensorid.ToString() + ".wdf", System.Windows.Forms.Application.StartupPath + "\\delsensor" + sensorid.ToString() + ".wdf");
                     }
                     catch (Exception err)
                     {
@@ -1607,7 +1610,7 @@ namespace WiFi_TH
                     }
                     catch(Exception err)
                     {
-                        if (i >= 3)
+                        if (++deletes >= 3)
                         {
                             if (showDebug)
                             {
@@ -1706,9 +1709,9 @@ namespace WiFi_TH
                     }
                     else
                     {
-                        if (f.ToLower().Contains("sensor" + sensorid.ToString()))
+                        if (f.ToLower().Contains("sensor" + sensorid.ToString() + "_"))
                         {
-                            if (!f.ToLower().Contains("oldsensor" + sensorid.ToString()))
+                            if (!f.ToLower().Contains("oldsensor" + sensorid.ToString() + "_"))
                             {
                                 File.Move(f, f.Replace("sensor", "oldsensor"));
                             }
@@ -1823,7 +1826,7 @@ namespace WiFi_TH
 
             foreach (string f in files)
             {
-                if ((!useSQL && (f.ToLower().Contains("sensor" + sensorid.ToString()) || f.ToLower().Contains("oldsensor" + sensorid.ToString()))) || ((useSQL) && (f.ToLower().Contains("sensor" + mac.ToLower()) || (f.ToLower().Contains("oldsensor" + mac.ToLower())))))
+                if ((!useSQL && (f.ToLower().Contains("sensor" + sensorid.ToString() + "_") || f.ToLower().Contains("oldsensor" + sensorid.ToString() + "_"))) || ((useSQL) && (f.ToLower().Contains("sensor" + mac.ToLower()) || (f.ToLower().Contains("oldsensor" + mac.ToLower())))))
                 {
                     string newname = Path.GetFileName(f);
                     // If no name comes back from the database, the files keep their original

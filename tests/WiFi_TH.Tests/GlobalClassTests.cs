@@ -68,11 +68,28 @@ namespace WiFi_TH.Tests
         {
             globalclass.useSQL = false;
             WriteData();
+            string other = "sensor10_1_1_2026_9_0_0_1_1_2026_9_5_0_current.txt";
+            File.WriteAllText(Path.Combine(UserPath, other), "");
 
             Assert.True(globalclass.createCSV(1, true, true, true));
 
-            Assert.Equal(new[] { "old" + Name + "_current.txt", "sensordata1_5_3_2026_9_7_3_5_3_2026_9_9_3_current.wdf" }, UserFiles());
+            // Sensor 10's export is neither deleted nor archived.
+            Assert.Equal(new[] { "old" + Name + "_current.txt", other, "sensordata1_5_3_2026_9_7_3_5_3_2026_9_9_3_current.wdf" }, UserFiles());
             Assert.Equal(Blank, File.ReadAllText(DataFile));
+        }
+
+        [Fact]
+        public void CreateCSVWithCheck0SkipsTheExportWhenTheLastReadingIsNumber0()
+        {
+            WriteData();
+            Assert.True(globalclass.createCSV(1, false, false, false, true));
+            Assert.Equal(2, UserFiles().Length);
+
+            File.AppendAllText(DataFile, "2026-03-05 09:10:03,4.5,-18,0,0,\n");
+            Directory.Delete(UserPath, true);
+            Directory.CreateDirectory(UserPath);
+            Assert.True(globalclass.createCSV(1, false, false, false, true));
+            Assert.Empty(UserFiles());
         }
 
         [Fact]
@@ -141,14 +158,14 @@ namespace WiFi_TH.Tests
         {
             globalclass.useSQL = false;
             string archive = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
-            foreach (string name in new[] { "sensor1_a.txt", "oldsensor1_b.txt", "sensor2_c.txt" })
+            foreach (string name in new[] { "sensor1_a.txt", "oldsensor1_b.txt", "sensor2_c.txt", "sensor12_d.txt" })
                 File.WriteAllText(Path.Combine(UserPath, name), name);
 
             Assert.True(globalclass.archiveToFolder(UserPath, archive, 1));
 
             Assert.Equal("sensor1_a.txt", File.ReadAllText(Path.Combine(archive, "Lab_a.txt")));
             Assert.Equal("oldsensor1_b.txt", File.ReadAllText(Path.Combine(archive, "Lab_b.txt")));
-            Assert.Equal(new[] { "sensor2_c.txt" }, UserFiles());
+            Assert.Equal(new[] { "sensor12_d.txt", "sensor2_c.txt" }, UserFiles());
         }
 
         [Fact]
