@@ -144,7 +144,7 @@ namespace WiFi_TH
                 }
 
                 // Increment cv
-                if (++cv >= (int)headerList.Count)
+                if (++cv >= headerList.Count)
                     cv = 0;
                 if ((index < 0) && (cv <= last))
                     break;
@@ -335,7 +335,7 @@ namespace WiFi_TH
         private UInt32 findUnsentReading(SensorStorageSession session, List<SensorStorageHeader> headerList, ref int index)
         {
             // Move to next header
-            if (++index == (int)headerList.Count)
+            if (++index == headerList.Count)
                 index = 0;
 
             // If next header is continued
@@ -365,7 +365,7 @@ namespace WiFi_TH
                         break;
 
                     session.TxSampleNo += FLASH_BLOCK_NO_READINGS;
-                    if (++index == (int)headerList.Count)
+                    if (++index == headerList.Count)
                         index = 0;
                 }
 
@@ -426,11 +426,11 @@ namespace WiFi_TH
                 if (session.ReadLogAddr == 0)
                 {
                     session.ReadLogAddr = cv;
-                    System.DateTime docStart = unixStart.AddSeconds(data.Time);
-                    session.SessionStart = docStart;
+                    System.DateTime startStamp = unixStart.AddSeconds(data.Time);
+                    session.SessionStart = startStamp;
                     if (localTime == true)
                     {
-                        session.SessionStart = docStart.ToLocalTime();
+                        session.SessionStart = startStamp.ToLocalTime();
                     }
                 }
 
@@ -443,7 +443,7 @@ namespace WiFi_TH
             // Find address of last reading in session - search following headers until session end marker is found
             if (endFound == false)
             {
-                if (++index == (int)headerList.Count)
+                if (++index == headerList.Count)
                     index = 0;
 
                 // If next header is continued
@@ -466,7 +466,7 @@ namespace WiFi_TH
                         // Each continued block whose previous block did not end with the marker is
                         // counted, and the walk moves one block further.
                         numExtraHeaders++;
-                        if (++index == (int)headerList.Count)
+                        if (++index == headerList.Count)
                             index = 0;
                     }
 
