@@ -797,44 +797,42 @@ namespace WiFi_TH
             string currentPath = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
             string userPath = Path.Combine(currentPath, Config.softwarename);
             sensorDebug = "";
-            DataSet sensor = new DataSet();
             DateTime startdatetime = DateTime.Now;
             DateTime enddatetime = DateTime.Now;
             string timestr;
-            DataSet sensorname = new DataSet();
+            DataSet sensorData = new DataSet();
             // Name and unit from oldsensors take precedence. The sensors row only fills in
             // whichever of them is missing or empty.
             OleDbCommand sensornameq = new OleDbCommand("SELECT sensorname, tempunit from oldsensors where sensorid = " + sensorid.ToString(), dbconn);
             OleDbDataAdapter oda = new OleDbDataAdapter();
             oda.SelectCommand = sensornameq;
-            oda.Fill(sensorname);
+            oda.Fill(sensorData);
             oda.Dispose();
             sensornameq.Dispose();
             string currsensorname = "";
             string currtempunit = "";
-            DataRow odas;
-            if (sensorname.Tables[0].Rows.Count > 0)
+            DataRow oldrow;
+            if (sensorData.Tables[0].Rows.Count > 0)
             {
-                odas = sensorname.Tables[0].Rows[0];
-                if (odas[0] != DBNull.Value)
+                oldrow = sensorData.Tables[0].Rows[0];
+                if (oldrow[0] != DBNull.Value)
                 {
-                    currsensorname = odas[0].ToString();
+                    currsensorname = oldrow[0].ToString();
                 }
-                if (odas[1] != DBNull.Value)
+                if (oldrow[1] != DBNull.Value)
                 {
-                    currtempunit = odas[1].ToString();
+                    currtempunit = oldrow[1].ToString();
                 }
             }
-            sensorname.Dispose();
-            sensorname = new DataSet();
+            sensorData.Dispose();
+            sensorData = new DataSet();
             sensornameq = new OleDbCommand("SELECT sensorname,tempunit,tempmaxalarm,tempminalarm,humidmaxalarm,humidminalarm,tempmax,tempmin,humidmax,humidmin,sensortype,maxreaddate,sampleperiod,audit, tempmin_label, tempmax_label, humidmin_label, humidmax_label,ch1name,ch2name,macaddress from sensors where sensorid = " + sensorid.ToString(), dbconn);
             oda = new OleDbDataAdapter();
             oda.SelectCommand = sensornameq;
-            oda.Fill(sensorname);
-            DataSet maxreaddate = new DataSet();
+            oda.Fill(sensorData);
             bool couldnotconvert = false;
             // The sensors table must hold a row for sensorid; otherwise Rows[0] throws.
-            DataRow dsr = sensorname.Tables[0].Rows[0];
+            DataRow dsr = sensorData.Tables[0].Rows[0];
             if (currsensorname == "")
             {
                 currsensorname = dsr[0].ToString();
@@ -907,17 +905,16 @@ namespace WiFi_TH
 
             oda.Dispose();
             sensornameq.Dispose();
-            sensorname.Dispose();
-            sensornameq.Dispose();
-            string t = "";
-            string p = "";
+            sensorData.Dispose();
+            string filetext = "";
+            string body = "";
             try
             {
                 // A missing or locked file returns false, with the reason appended to sensorDebug.
                 // Nothing is cleared in that case.
                 TextReader trr = new StreamReader(System.Windows.Forms.Application.StartupPath + "\\sensor" + sensorid.ToString() + ".wdf");
-                t = trr.ReadLine();
-                p = trr.ReadToEnd();
+                filetext = trr.ReadLine();
+                body = trr.ReadToEnd();
                 trr.Close();
                 trr.Dispose();
             }
@@ -927,10 +924,10 @@ namespace WiFi_TH
                 return false;
             }
 
-            t += System.Environment.NewLine + p;
+            filetext += System.Environment.NewLine + body;
             // Splitting on '\n' leaves '\r' at the end of each line. That is why every row below
             // replaces '\r' with a space before splitting on commas.
-            string[] readings = p.Split('\n');
+            string[] readings = body.Split('\n');
 
             if (check0 && readings.Length > 1)
             {
@@ -938,8 +935,8 @@ namespace WiFi_TH
                 // for the end date below, the body ends in a newline, so the last reading is the
                 // element before the empty one after the split. rebuildFile compares this same
                 // field with samplestartno. Clearing still happens if it was requested.
-                string[] firstrow2 = readings[readings.Length-2].Replace('\r',' ').Split(',');
-                if (firstrow2[3] == "0")
+                string[] lastrow = readings[readings.Length-2].Replace('\r',' ').Split(',');
+                if (lastrow[3] == "0")
                 {
                     goto backfromcheckzero;
                 }
@@ -1013,7 +1010,7 @@ namespace WiFi_TH
                 // Writes the header line and body back out unchanged in the system ANSI code page.
                 // Any copy with the same name is overwritten.
                 TextWriter tw = new StreamWriter(filetoopen, false, Encoding.Default);
-                tw.Write(t);
+                tw.Write(filetext);
                 tw.Close();
                 tw.Dispose();
 
@@ -1028,7 +1025,7 @@ namespace WiFi_TH
                 // there drops the temperature column and its limit columns from the header.
                 // dataparts cannot be null here, because readings[0] already passed the firstrow
                 // check.
-                if (dataparts[1].ToString() != "")
+                if (dataparts[1] != "")
                 {
                     // tempunit "1" selects Celsius; any other value means Fahrenheit.
                     if (currtempunit == "1")
@@ -1106,7 +1103,7 @@ namespace WiFi_TH
                 }
                 else if (sensortype == "el-wifi-dtc" || sensortype.Contains("dtp"))
                 {
-                    if (dataparts[2].ToString() != "")
+                    if (dataparts[2] != "")
                     {
                         if (currtempunit == "1")
                         {
@@ -1141,7 +1138,7 @@ namespace WiFi_TH
                     // has a second-channel value.
                     if (sensortype == "el-wifi-dtc" || sensortype.Contains("dtp"))
                     {
-                        if (dataparts[2].ToString() != "")
+                        if (dataparts[2] != "")
                         {
                             rec1 += "High Alarm,";
                             if (currtempunit != "1" && couldnotconvert != false)
@@ -1164,7 +1161,7 @@ namespace WiFi_TH
                 {
                     if (sensortype == "el-wifi-dtc" || sensortype.Contains("dtp"))
                     {
-                        if (dataparts[2].ToString() != "")
+                        if (dataparts[2] != "")
                         {
                             rec1 += "Low Alarm,";
                             if (currtempunit != "1" && couldnotconvert != false) {
@@ -1233,8 +1230,7 @@ namespace WiFi_TH
                                 // 10:00:00 with sampleperiod 60 gives 10:01:00.
                                 if (i == 1)
                                 {
-                                    DateTime newdt = Convert.ToDateTime(startdatetime);
-                                    newdt = newdt.AddSeconds(Convert.ToInt32(dsr["sampleperiod"]));
+                                    DateTime newdt = startdatetime.AddSeconds(Convert.ToInt32(dsr["sampleperiod"]));
                                     timestr = newdt.Day.ToString().PadLeft(2, '0') + "/" + newdt.Month.ToString().PadLeft(2, '0') + "/" + newdt.Year.ToString() + " " + newdt.Hour.ToString().PadLeft(2, '0') + ":" + newdt.Minute.ToString().PadLeft(2, '0') + ":" + newdt.Second.ToString().PadLeft(2, '0');
                                     rec1 = counter.ToString() + "," + timestr + ",";
                                 }
@@ -1246,7 +1242,7 @@ namespace WiFi_TH
                                 }
                                 if (sensortype.Contains("+"))
                                 {
-                                    if (valuerow[1].ToString().Trim() != "")
+                                    if (valuerow[1].Trim() != "")
                                     {
                                         if (currtempunit == "1")
                                         {
@@ -1271,7 +1267,7 @@ namespace WiFi_TH
                                 }
                                 else
                                 {
-                                    if (valuerow[1].ToString().Trim() != "")
+                                    if (valuerow[1].Trim() != "")
                                     {
                                         if (currtempunit == "1")
                                         {
@@ -1287,14 +1283,14 @@ namespace WiFi_TH
                                 // 1.
                                 if (tempmaxalarm != "" && tempmaxalarm != "0")
                                 {
-                                    if (valuerow[1].ToString() != "")
+                                    if (valuerow[1] != "")
                                     {
                                         rec1 += tempmax + ",";
                                     }
                                 }
                                 if (tempminalarm != "" && tempminalarm != "0")
                                 {
-                                    if (valuerow[1].ToString() != "")
+                                    if (valuerow[1] != "")
                                     {
                                         rec1 += tempmin + ",";
                                     }
@@ -1303,7 +1299,7 @@ namespace WiFi_TH
                                 // the format pattern has no effect on a string.
                                 if (sensortype == "el-wifi-th")
                                 {
-                                    if (valuerow[2].ToString() != "")
+                                    if (valuerow[2] != "")
                                     {
                                         rec1 += string.Format("{0:0.0}", valuerow[2].Replace(",", ".")) + ",";
                                     }
@@ -1312,7 +1308,7 @@ namespace WiFi_TH
                                 {
                                     if (sensortype == "el-wifi-dtc" || sensortype.Contains("dtp"))
                                     {
-                                        if (valuerow[2].ToString().Trim() != "")
+                                        if (valuerow[2].Trim() != "")
                                         {
                                             if (currtempunit == "1")
                                             {
@@ -1337,14 +1333,14 @@ namespace WiFi_TH
                                 }
                                 if (humidmaxalarm != "" && humidmaxalarm != "0")
                                 {
-                                    if (valuerow[2].ToString() != "")
+                                    if (valuerow[2] != "")
                                     {
                                         rec1 += humidmax + ",";
                                     }
                                 }
                                 if (humidminalarm != "" && humidminalarm != "0")
                                 {
-                                    if (valuerow[2].ToString() != "")
+                                    if (valuerow[2] != "")
                                     {
                                         rec1 += humidmin + ",";
                                     }
@@ -1414,7 +1410,6 @@ namespace WiFi_TH
                     }
                 }
 
-                sensor.Dispose();
                 tw2.Close();
                 tw2.Dispose();
             }
@@ -1745,7 +1740,7 @@ namespace WiFi_TH
                     files = Directory.GetFiles(datacopypath, "*.wdf", SearchOption.TopDirectoryOnly);
                     foreach (string f in files)
                     {
-                        if (f.ToLower().Contains(Environment.MachineName.ToString().ToLower()))
+                        if (f.ToLower().Contains(Environment.MachineName.ToLower()))
                         {
                             if (f.ToLower().Contains(Config.sensorname.ToLower() + sensorid.ToString()))
                             {
@@ -1761,7 +1756,7 @@ namespace WiFi_TH
                         files = Directory.GetFiles(datacopypath, "*.sdf", SearchOption.TopDirectoryOnly);
                         foreach (string f in files)
                         {
-                            if (f.ToLower().Contains(Environment.MachineName.ToString().ToLower()))
+                            if (f.ToLower().Contains(Environment.MachineName.ToLower()))
                             {
                                 if (f.ToLower().Contains(Config.sensorname.ToLower() + sensorid.ToString()))
                                 {
@@ -2008,13 +2003,11 @@ namespace WiFi_TH
 
         /// <summary>
         /// Converts Celsius to Fahrenheit, rounded to one decimal. 21.3 gives 70.34, returned as
-        /// 70.3, and -40 gives -40. The second Round changes nothing.
+        /// 70.3, and -40 gives -40.
         /// </summary>
         public static double ctof(double c)
         {
-            double f = Math.Round((1.8 * c + 32), 1);
-            f = Math.Round(f, 1);
-            return f;
+            return Math.Round((1.8 * c + 32), 1);
         }
 
         /// <summary>
@@ -2080,21 +2073,19 @@ namespace WiFi_TH
             oMs.Connect();
 
             //Get all IP Addresses and other Info using WMI
-            System.Management.ObjectQuery oQuery2 = new System.Management.ObjectQuery("SELECT * FROM Win32_NetworkAdapterConfiguration");
-            System.Management.ManagementObjectSearcher oSearcher2 = new System.Management.ManagementObjectSearcher(oMs, oQuery2);
+            System.Management.ObjectQuery oQuery = new System.Management.ObjectQuery("SELECT * FROM Win32_NetworkAdapterConfiguration");
+            System.Management.ManagementObjectSearcher oSearcher = new System.Management.ManagementObjectSearcher(oMs, oQuery);
 
-            foreach (System.Management.ManagementObject oReturn in oSearcher2.Get())
+            foreach (System.Management.ManagementObject oReturn in oSearcher.Get())
             {
-                 string strMac = (string)oReturn["MACAddress"];
-                
-                 string[] addresses2 = oReturn["DefaultIPGateway"] as string[];
-                if (addresses2 != null)
+                 string[] addresses = oReturn["DefaultIPGateway"] as string[];
+                if (addresses != null)
                 {
-                    foreach (string s in addresses2)
+                    foreach (string s in addresses)
                     {
                         // Keeps only dotted IPv4 gateways; IPv6 entries written with colons alone
                         // are left out.
-                        if (s.ToString().Contains("."))
+                        if (s.Contains("."))
                         {
                             retarray.Add(s);
                         }

@@ -43,8 +43,8 @@ namespace System.Management
         }
 
         /// <summary>
-        /// MACAddress comes from /sys/class/net/&lt;adapter&gt;/address, DefaultIPGateway from
-        /// the default routes (destination 0) in /proc/net/route, null where an adapter has none.
+        /// DefaultIPGateway comes from the default routes (destination 0) in /proc/net/route,
+        /// null where an adapter has none.
         /// </summary>
         public List<ManagementObject> Get()
         {
@@ -70,7 +70,6 @@ namespace System.Management
             {
                 string name = Path.GetFileName(dir);
                 ManagementObject adapter = new ManagementObject();
-                adapter["MACAddress"] = File.ReadAllText(Path.Combine(dir, "address")).Trim().ToUpper();
                 adapter["DefaultIPGateway"] = gateways.ContainsKey(name) ? gateways[name].ToArray() : null;
                 adapters.Add(adapter);
             }
