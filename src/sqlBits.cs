@@ -93,7 +93,6 @@ namespace WiFi_TH
                     //already done
                 }
                 sqlComm.Dispose();
-                sqlComm.Dispose();
                 sqlconn.Close();
                 sqlconn.Dispose();
             }
@@ -202,15 +201,15 @@ namespace WiFi_TH
                     sqlconns.Remove(sensorid);
                 } catch {
                 }
-                String sensorcode = "";
+                String maccode = "";
                 OleDbCommand holdcomm = new OleDbCommand("SELECT macaddress from sensors where sensorid = @sensorid", globalclass.dbconn);
                 holdcomm.Parameters.AddWithValue("@sensorid", sensorid);
                 try
                 {
-                    sensorcode = holdcomm.ExecuteScalar().ToString().Replace('.', '-');
+                    maccode = holdcomm.ExecuteScalar().ToString().Replace('.', '-');
                 } catch { }
                 holdcomm.Dispose();
-                sqlconns.Add(sensorid, new SqlCeConnection("Data Source=|DataDirectory|\\Sensor_" + sensorcode + ".sdf;Password=YOUR_DB_PASSWORD;"));
+                sqlconns.Add(sensorid, new SqlCeConnection("Data Source=|DataDirectory|\\Sensor_" + maccode + ".sdf;Password=YOUR_DB_PASSWORD;"));
                 SqlCeConnection sqlconn = sqlconns[sensorid];
                 sqlconn.Open();
             }
@@ -231,12 +230,12 @@ namespace WiFi_TH
         /// </summary>
         public static bool replaceSQLdata(int sensorid)
         {
-            String imac = "";
+            String maccode = "";
             OleDbCommand holdcomm = new OleDbCommand("SELECT macaddress from sensors where sensorid = @sensorid", globalclass.dbconn);
             holdcomm.Parameters.AddWithValue("@sensorid", sensorid);
             try
             {
-                imac = holdcomm.ExecuteScalar().ToString().Replace('.', '-');
+                maccode = holdcomm.ExecuteScalar().ToString().Replace('.', '-');
             } catch { }
             holdcomm.Dispose();
             try
@@ -277,14 +276,14 @@ namespace WiFi_TH
                         // day_month_year_hour_minute_second of the first reading and then of the
                         // last, with no padding. A first reading on day 5 of month 3 at 09:07:03
                         // contributes "_5_3_<year>_9_7_3".
-                        File.Delete(folderdata + "\\Sensor" + imac + "_" + minDate.Day + "_" + minDate.Month + "_" + minDate.Year + "_" + minDate.Hour + "_" + minDate.Minute + "_" + minDate.Second + "_" + maxDate.Day + "_" + maxDate.Month + "_" + maxDate.Year + "_" + maxDate.Hour + "_" + maxDate.Minute + "_" + maxDate.Second + ".sdf");
+                        File.Delete(folderdata + "\\Sensor" + maccode + "_" + minDate.Day + "_" + minDate.Month + "_" + minDate.Year + "_" + minDate.Hour + "_" + minDate.Minute + "_" + minDate.Second + "_" + maxDate.Day + "_" + maxDate.Month + "_" + maxDate.Year + "_" + maxDate.Hour + "_" + maxDate.Minute + "_" + maxDate.Second + ".sdf");
                     }
                     catch
                     {
                     }
                     try
                     {
-                        File.Move(Application.StartupPath + "\\Sensor_" + imac + ".sdf", folderdata + "\\Sensor" + imac + "_" + minDate.Day + "_" + minDate.Month + "_" + minDate.Year + "_" + minDate.Hour + "_" + minDate.Minute + "_" + minDate.Second + "_" + maxDate.Day + "_" + maxDate.Month + "_" + maxDate.Year + "_" + maxDate.Hour + "_" + maxDate.Minute + "_" + maxDate.Second + ".sdf");
+                        File.Move(Application.StartupPath + "\\Sensor_" + maccode + ".sdf", folderdata + "\\Sensor" + maccode + "_" + minDate.Day + "_" + minDate.Month + "_" + minDate.Year + "_" + minDate.Hour + "_" + minDate.Minute + "_" + minDate.Second + "_" + maxDate.Day + "_" + maxDate.Month + "_" + maxDate.Year + "_" + maxDate.Hour + "_" + maxDate.Minute + "_" + maxDate.Second + ".sdf");
                     }
                     catch (Exception exc)
                     {
@@ -310,7 +309,7 @@ namespace WiFi_TH
             // Reached after archiving and for an empty database. A failed move, or readings that
             // cannot be dated, return before it. createSQLData deletes and recreates the live
             // file.
-            return createSQLData(sensorid, imac);
+            return createSQLData(sensorid, maccode);
         }
         /// <summary>
         /// Returns the date of the last reading for the archive file name. Reading the sensors row
@@ -494,12 +493,12 @@ namespace WiFi_TH
         /// </summary>
         public static bool createSQLData(int sensorid,Boolean newSensor)
         {
-            String imac = "";
+            String maccode = "";
             OleDbCommand holdcomm = new OleDbCommand("SELECT macaddress from sensors where sensorid = @sensorid", globalclass.dbconn);
             holdcomm.Parameters.AddWithValue("@sensorid", sensorid);
             try
             {
-                imac = holdcomm.ExecuteScalar().ToString().Replace('.', '-');
+                maccode = holdcomm.ExecuteScalar().ToString().Replace('.', '-');
             }
             catch { }
             holdcomm.Dispose();
@@ -522,10 +521,10 @@ namespace WiFi_TH
                 catch
                 {
                 }
-                sqlconns.Add(sensorid, new SqlCeConnection("Data Source=|DataDirectory|\\Sensor_" + imac + ".sdf;Password=YOUR_DB_PASSWORD;"));
+                sqlconns.Add(sensorid, new SqlCeConnection("Data Source=|DataDirectory|\\Sensor_" + maccode + ".sdf;Password=YOUR_DB_PASSWORD;"));
             }
 
-            Boolean retval = createSQLData(sensorid, imac);
+            Boolean retval = createSQLData(sensorid, maccode);
             if (newSensor)
             {
                 SqlCeConnection sqlconn = sqlconns[sensorid];
@@ -545,12 +544,12 @@ namespace WiFi_TH
         {
             try
             {
-                String imac = "";
+                String maccode = "";
                 OleDbCommand holdcomm = new OleDbCommand("SELECT macaddress from sensors where sensorid = @sensorid", globalclass.dbconn);
                 holdcomm.Parameters.AddWithValue("@sensorid", sensorid);
                 try
                 {
-                    imac = holdcomm.ExecuteScalar().ToString().Replace('.', '-');
+                    maccode = holdcomm.ExecuteScalar().ToString().Replace('.', '-');
                 }
                 catch
                 {
@@ -562,11 +561,11 @@ namespace WiFi_TH
                 string[] readfiles = Directory.GetFiles(folderdata, "*.sdf", SearchOption.TopDirectoryOnly);
                 foreach (String sqlFile in readfiles)
                 {
-                    if (sqlFile.ToLower().Contains("sensor" + imac.ToLower()) && !sqlFile.ToLower().Contains("oldsensor" + imac.ToLower()))
+                    if (sqlFile.ToLower().Contains("sensor" + maccode.ToLower()) && !sqlFile.ToLower().Contains("oldsensor" + maccode.ToLower()))
                     {
                         try
                         {
-                            File.Move(sqlFile, Path.Combine(Path.GetDirectoryName(sqlFile), Path.GetFileName(sqlFile).ToLower().Replace("sensor" + imac.ToLower(), "oldsensor" + imac.ToLower())));
+                            File.Move(sqlFile, Path.Combine(Path.GetDirectoryName(sqlFile), Path.GetFileName(sqlFile).ToLower().Replace("sensor" + maccode.ToLower(), "oldsensor" + maccode.ToLower())));
                         } catch
                         {
                             // A failed rename stops the loop with false; files renamed before it
@@ -594,8 +593,8 @@ namespace WiFi_TH
             }
             DataTable sensorData = new DataTable();
             DataTable readingData = new DataTable();
-            String sensorcode = "";
-            String sensorcode2 = "";
+            String channel1label = "";
+            String channel2label = "";
 
             //get sensor data from file name
             String[] parts = origfilename.Substring(0, origfilename.IndexOf('_')-1).Replace("Sensor","").Split('_');
@@ -616,11 +615,11 @@ namespace WiFi_TH
                 sqlda.Dispose();
                 if (sensorData.Rows[0]["channel1label"] != DBNull.Value)
                 {
-                    sensorcode = sensorData.Rows[0]["channel1label"].ToString();
+                    channel1label = sensorData.Rows[0]["channel1label"].ToString();
                 }
                 if (sensorData.Rows[0]["channel2label"] != DBNull.Value)
                 {
-                    sensorcode2 = sensorData.Rows[0]["channel2label"].ToString();
+                    channel2label = sensorData.Rows[0]["channel2label"].ToString();
                 }
             }
             catch
@@ -727,9 +726,9 @@ namespace WiFi_TH
             {
                 if (dr["tempunit"].ToString() == "1")
                 {
-                    if (sensorcode != "")
+                    if (channel1label != "")
                     {
-                        header += sensorcode + " (°C),";
+                        header += channel1label + " (°C),";
                     }
                     else
                     {
@@ -738,9 +737,9 @@ namespace WiFi_TH
                 }
                 else
                 {
-                    if (sensorcode != "")
+                    if (channel1label != "")
                     {
-                        header += sensorcode + " (°F),";
+                        header += channel1label + " (°F),";
                     }
                     else
                     {
@@ -787,9 +786,9 @@ namespace WiFi_TH
                 {
                     if (dr["tempunit"].ToString() == "1")
                     {
-                        if (sensorcode2 != "")
+                        if (channel2label != "")
                         {
-                            header += sensorcode2 + " (°C),";
+                            header += channel2label + " (°C),";
                         }
                         else
                         {
@@ -798,9 +797,9 @@ namespace WiFi_TH
                     }
                     else
                     {
-                        if (sensorcode2 != "")
+                        if (channel2label != "")
                         {
-                            header += sensorcode2 + " (°F),";
+                            header += channel2label + " (°F),";
                         }
                         else
                         {
@@ -896,8 +895,7 @@ namespace WiFi_TH
                     }
                     else if (counter == 2)
                     {
-                        thisdate = Convert.ToDateTime(olddate);
-                        thisdate = thisdate.AddSeconds(rowSamplePeriod);
+                        thisdate = olddate.AddSeconds(rowSamplePeriod);
                     }
                     else
                     {
@@ -1144,8 +1142,8 @@ namespace WiFi_TH
             SqlCeConnection oldsqlconn = new SqlCeConnection(filename + ";Password=YOUR_DB_PASSWORD;");
             oldsqlconn.Open();
             //use reader
-            SqlCeCommand temp1 = new SqlCeCommand("select top (1) readingdate, reading1, reading2, samplestart from readings order by readingid desc", oldsqlconn);
-            SqlCeDataReader sqlreader = temp1.ExecuteReader();
+            SqlCeCommand sqlComm = new SqlCeCommand("select top (1) readingdate, reading1, reading2, samplestart from readings order by readingid desc", oldsqlconn);
+            SqlCeDataReader sqlreader = sqlComm.ExecuteReader();
             while (sqlreader.Read())
             {
                 newdr[4] = sqlreader.GetDateTime(0);
@@ -1155,7 +1153,7 @@ namespace WiFi_TH
                 }
                 if (sqlreader[1] != DBNull.Value)
                 {
-                    newdr[2] = Convert.ToSingle(sqlreader.GetFloat(1));
+                    newdr[2] = sqlreader.GetFloat(1);
                 }
                 if (sqlreader[2] != DBNull.Value)
                 {
@@ -1167,7 +1165,7 @@ namespace WiFi_TH
             }
             sqlreader.Close();
             sqlreader.Dispose();
-            temp1.Dispose();
+            sqlComm.Dispose();
             oldsqlconn.Close();
             oldsqlconn.Dispose();
         }
