@@ -193,7 +193,7 @@ namespace WiFi_TH
             if (!doCloud)
             {
                 int[] foundScales = { -1, -1 };
-                // Check first session to find out if scale values are valid (some sensor have bad meam values)
+                // Check first session to find out if scale values are valid (some sensors have bad measurement values)
                 if (isBlockStart(readLogAddr))
                     readLogAddr += FLASH_HEADER_SIZE;
                 SensorStorageReadings[] newReadings = getReadings(readLogAddr, 1);
@@ -358,7 +358,7 @@ namespace WiFi_TH
                     if (endData.Time == 0xFFFFFFFF)
                         break;
 
-                    // Read beyning of current header block
+                    // Read beginning of current header block
                     SensorStorageReadings startData = new SensorStorageReadings(sensorComms.readFlash(headerList[index].StartAddress + FLASH_HEADER_SIZE, FLASH_READING_SIZE));
                     // if start of session data reached
                     if (startData.Time != 0x00000000)
