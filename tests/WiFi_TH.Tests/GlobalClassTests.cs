@@ -29,7 +29,7 @@ namespace WiFi_TH.Tests
 
             Assert.Equal(new[] { "sensor1_5_3_2026_9_7_3_5_3_2026_9_9_3.txt", "sensordata1_5_3_2026_9_7_3_5_3_2026_9_9_3.wdf" }, UserFiles());
             Assert.Equal(File.ReadAllText(DataFile), File.ReadAllText(Path.Combine(UserPath, "sensordata1_5_3_2026_9_7_3_5_3_2026_9_9_3.wdf")));
-            string[] lines = Lines(Path.Combine(UserPath, Name + ".txt"));
+            string[] lines = File.ReadAllLines(Path.Combine(UserPath, Name + ".txt"));
             Assert.Equal(Heading + "Temperature (°C),High Alarm,Low Alarm,Humidity(%rh),High Alarm rh,Low Alarm rh,Dew Point(°C)", lines[0]);
             // The second row's time is the first plus the sample period.
             Assert.Equal("1,05/03/2026 09:07:03,20.5,30,10,50,80,20,9.73", lines[1]);
@@ -45,7 +45,7 @@ namespace WiFi_TH.Tests
 
             globalclass.createCSV(1, false, false, false);
 
-            string[] lines = Lines(Path.Combine(UserPath, Name + ".txt"));
+            string[] lines = File.ReadAllLines(Path.Combine(UserPath, Name + ".txt"));
             Assert.Equal(Heading + "Temperature (°F),High Alarm,Low Alarm,Humidity(%rh),High Alarm rh,Low Alarm rh,Dew Point(°F),Event", lines[0]);
             Assert.Equal("1,05/03/2026 09:07:03,68.9,86,50,50,80,20,49.50,Door", lines[1]);
         }
@@ -58,7 +58,7 @@ namespace WiFi_TH.Tests
 
             globalclass.createCSV(1, false, false, false);
 
-            string[] lines = Lines(Path.Combine(UserPath, Name + ".txt"));
+            string[] lines = File.ReadAllLines(Path.Combine(UserPath, Name + ".txt"));
             Assert.Equal(Heading + "Fridge (°F),High Alarm,Low Alarm,Freezer (°F),High Alarm,Low Alarm", lines[0]);
             Assert.Equal("3,05/03/2026 09:09:03,40.1,25,5,-0.4,-10,-25", lines[3]);
         }

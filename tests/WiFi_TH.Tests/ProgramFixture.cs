@@ -80,10 +80,5 @@ namespace WiFi_TH.Tests
         {
             return Array.Exists(Directory.GetFileSystemEntries("/proc/self/fd"), fd => Mono.Unix.UnixPath.TryReadLink(fd) == file);
         }
-
-        protected static string[] Lines(string file)
-        {
-            return File.ReadAllLines(file);
-        }
     }
 }

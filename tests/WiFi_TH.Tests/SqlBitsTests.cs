@@ -177,7 +177,7 @@ namespace WiFi_TH.Tests
                 "Lab,Time,Temperature(°C),High Alarm,Low Alarm,Humidity(%rh),High Alarm rh,Low Alarm rh,Dew Point(°C),Event",
                 "1,01/01/2026 10:00:00,20.5,30,10,50,80,20,9.73,3",
                 "2,01/01/2026 10:01:00,21,30,10,60,80,20,12.94,0",
-                "3,01/01/2026 10:14:00,21,30,10,0" }, Lines(archive.Replace(".sdf", ".txt")));
+                "3,01/01/2026 10:14:00,21,30,10,0" }, File.ReadAllLines(archive.Replace(".sdf", ".txt")));
         }
 
         [Fact]
@@ -192,7 +192,7 @@ namespace WiFi_TH.Tests
 
             Assert.Equal(new[] {
                 "Lab,Time,Temperature(°F),High Alarm,Low Alarm,Humidity(%rh),High Alarm rh,Low Alarm rh,Dew Point(°F),Event",
-                "1,01/01/2026 10:00:00,68.9,86,50,50,80,20,49.50,0" }, Lines(archive.Replace(".sdf", ".txt")));
+                "1,01/01/2026 10:00:00,68.9,86,50,50,80,20,49.50,0" }, File.ReadAllLines(archive.Replace(".sdf", ".txt")));
         }
 
         [Fact]
@@ -207,12 +207,12 @@ namespace WiFi_TH.Tests
 
             Assert.Equal(new[] {
                 "Lab,Time,Fridge (°F),High Alarm,Low Alarm,Freezer (°F),High Alarm,Low Alarm,Event",
-                "1,01/01/2026 10:00:00,68.9,90,10,-0.4,80,20,0" }, Lines(archive.Replace(".sdf", ".txt")));
+                "1,01/01/2026 10:00:00,68.9,90,10,-0.4,80,20,0" }, File.ReadAllLines(archive.Replace(".sdf", ".txt")));
 
             // An EL-WIFI-DTP writes its second temperature the same way.
             Sql(archive, "UPDATE sensors SET sensortype = 'EL-WIFI-DTP'");
             sqlBits.createCSV(archive);
-            Assert.Equal("1,01/01/2026 10:00:00,68.9,90,10,-0.4,80,20,0", Lines(archive.Replace(".sdf", ".txt"))[1]);
+            Assert.Equal("1,01/01/2026 10:00:00,68.9,90,10,-0.4,80,20,0", File.ReadAllLines(archive.Replace(".sdf", ".txt"))[1]);
         }
 
         [Fact]
